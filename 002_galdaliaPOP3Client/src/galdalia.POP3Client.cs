@@ -12,7 +12,7 @@ using System.Threading;
 using System.Security.Cryptography;
 using System.Timers;
 
-using galdalia.dbHelper;
+using DataAccess.dbHelper;
 using galdalia.ReadXML;
 using galdalia.Pop3;
 

@@ -7,6 +7,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using System.IO;
+using dbHelper = DataAccess.dbHelper;
 
 
 
