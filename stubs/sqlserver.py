@@ -59,8 +59,6 @@ def result_set(names, rows):
 		if all(isinstance(v, int) for v in values):
 			kind = 4 if all(-2**31 <= v < 2**31 for v in values) else 8
 			info = bytes([0x26, kind])
-		elif all(isinstance(v, float) for v in values):
-			kind, info = 'f', bytes([0x6D, 8])
 		elif all(isinstance(v, bytes) for v in values):
 			kind, info = 'b', b'\xA5\xff\xff'
 		else:
@@ -73,8 +71,6 @@ def result_set(names, rows):
 		for kind, v in zip(kinds, row):
 			if kind in (4, 8):
 				out.append(b'\0' if v is None else bytes([kind]) + v.to_bytes(kind, 'little', signed=True))
-			elif kind == 'f':
-				out.append(b'\0' if v is None else b'\x08' + struct.pack('<d', v))
 			elif kind == 'b':
 				out.append(plp(v))
 			else:
@@ -86,21 +82,16 @@ def read_value(data, pos):
 	"""One TYPE_INFO and its value, as an RPC parameter carries them."""
 	t = data[pos]
 	pos += 1
-	if t in (0x26, 0x68, 0x6D):  # INTN, BITN, FLTN
+	if t == 0x26:  # INTN
 		n = data[pos + 1]
-		raw, pos = data[pos + 2:pos + 2 + n], pos + 2 + n
-		if not n:
-			return None, pos
-		if t == 0x6D:
-			return struct.unpack('<d' if n == 8 else '<f', raw)[0], pos
-		return int.from_bytes(raw, 'little', signed=True), pos
+		return int.from_bytes(data[pos + 2:pos + 2 + n], 'little', signed=True) if n else None, pos + 2 + n
 	if t in (0x22, 0x23, 0x63):  # IMAGE, TEXT, NTEXT
 		pos += 4 if t == 0x22 else 9
 		n = struct.unpack_from('<I', data, pos)[0]
 		raw, pos = (None, pos + 4) if n == 0xFFFFFFFF else (data[pos + 4:pos + 4 + n], pos + 4 + n)
-	elif t in (0xA5, 0xAD, 0xA7, 0xAF, 0xE7, 0xEF):  # (VAR)BINARY, (VAR)CHAR, N(VAR)CHAR
+	elif t in (0xA5, 0xA7, 0xE7):  # VARBINARY, VARCHAR, NVARCHAR
 		maxlen = struct.unpack_from('<H', data, pos)[0]
-		pos += 2 if t in (0xA5, 0xAD) else 7
+		pos += 2 if t == 0xA5 else 7
 		if maxlen == 0xFFFF:
 			total = struct.unpack_from('<Q', data, pos)[0]
 			pos += 8
@@ -115,9 +106,9 @@ def read_value(data, pos):
 			raw, pos = (None, pos + 2) if n == 0xFFFF else (data[pos + 2:pos + 2 + n], pos + 2 + n)
 	else:
 		raise Fail(8016, 'The parameter type 0x%02X is not supported.' % t)
-	if raw is None or t in (0x22, 0xA5, 0xAD):
+	if raw is None or t in (0x22, 0xA5):
 		return raw, pos
-	return raw.decode('utf-16-le' if t in (0x63, 0xE7, 0xEF) else CODEPAGE), pos
+	return raw.decode('utf-16-le' if t in (0x63, 0xE7) else CODEPAGE), pos
 
 
 def outside_strings(sql, change):
@@ -128,7 +119,7 @@ def outside_strings(sql, change):
 
 def rewrite(sql):
 	def change(s):
-		s = re.sub(r'(?:\[?\w+\]?\.)?\[?dbo\]?\.', '', s, flags=re.I)
+		s = re.sub(r'(?:\[?\w+\]?\.)?\[?\bdbo\]?\.', '', s, flags=re.I)
 		s = re.sub(r'\bINFORMATION_SCHEMA\.\[?(\w+)\]?', r'INFORMATION_SCHEMA_\1', s, flags=re.I)
 		s = re.sub(r'@@IDENTITY', 'SCOPE_IDENTITY()', s, flags=re.I)
 		s = re.sub(r'\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)', 'INTEGER', s, flags=re.I)
@@ -295,8 +286,6 @@ class Session:
 			except Fail as e:
 				out, status = error(*e.args), 2
 			return out + struct.pack('<Bi', 0x79, 0) + done(0xFE, status)
-		if kind == 0x06:  # attention
-			return done(0xFD, 0x20)
 		return error(50000, 'Packet type %d is not supported.' % kind) + done(0xFD, 2)
 
 	def reset(self):
