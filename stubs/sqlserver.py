@@ -119,17 +119,16 @@ def outside_strings(sql, change):
 
 def rewrite(sql):
 	def change(s):
-		s = re.sub(r'(?:\[?\w+\]?\.)?\[?\bdbo\]?\.', '', s, flags=re.I)
 		s = re.sub(r'\bINFORMATION_SCHEMA\.\[?(\w+)\]?', r'INFORMATION_SCHEMA_\1', s, flags=re.I)
-		s = re.sub(r'@@IDENTITY', 'SCOPE_IDENTITY()', s, flags=re.I)
+		s = re.sub(r'@@IDENTITY', 'LAST_IDENTITY()', s, flags=re.I)
 		s = re.sub(r'\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)', 'INTEGER', s, flags=re.I)
 		return re.sub(r'(?<![@\w])@(\w+)', lambda m: '@' + m.group(1).lower(), s)
 	return outside_strings(sql, change)
 
 
 def split(sql):
-	"""The statements of a batch, split at semicolons; CREATE PROCEDURE and FUNCTION take the whole batch."""
-	if re.match(r'\s*CREATE\s+(PROC|FUNCTION)', sql, re.I):
+	"""The statements of a batch, split at semicolons; CREATE PROCEDURE takes the whole batch."""
+	if re.match(r'\s*CREATE\s+PROC', sql, re.I):
 		return [sql]
 	return [s for s in re.findall(r"(?:'(?:[^']|'')*'|[^;'])+", sql) if s.strip()]
 
@@ -153,25 +152,17 @@ class Session:
 			raise Fail(911, "Database '%s' does not exist." % database)
 		self.db = database.lower()
 		self.conn = sqlite3.connect(path, isolation_level=None, timeout=30, check_same_thread=False)
-		self.ids, self.keys, self.identity = {}, {}, None
-		self.conn.create_function('SCOPE_IDENTITY', 0, lambda: self.identity)
+		self.ids, self.keys, self.identity, self.scope = {}, {}, None, None
+		self.conn.create_function('SCOPE_IDENTITY', 0, lambda: self.scope)
+		self.conn.create_function('LAST_IDENTITY', 0, lambda: self.identity)
 		self.conn.create_function('object_id', 1, lambda name: self.ids.get(bare(name).lower()))
 		self.conn.create_function('INDEX_COL', 3, self.index_col)
-		for other in self.server.databases():
-			with sqlite3.connect(self.server.path(other)) as c:
-				for row in c.execute('SELECT name, params, body FROM %s WHERE kind = ?' % MODULES, ('FN',)):
-					self.function(*row)
 		for table, columns in CATALOG_TABLES:
 			self.conn.execute('CREATE TEMP TABLE %s (%s)' % (table, ', '.join(c + ' COLLATE NOCASE' for c in columns.split(', '))))
 
 	def index_col(self, table, indid, key):
 		keys = self.keys.get(bare(table).lower(), []) if indid == 1 else []
 		return keys[key - 1] if 0 < key <= len(keys) else None
-
-	def function(self, name, params, body):
-		expr = re.sub(r'(?is)^\s*BEGIN\s+RETURN\s+(.*?)\s*END\s*$', r'\1', body)
-		sql, args = 'SELECT ' + rewrite(expr), params.split(',') if params else []
-		self.conn.create_function(name, len(args), lambda *v: self.conn.execute(sql, dict(zip(args, v))).fetchone()[0])
 
 	def refresh(self):
 		"""Fills the catalogs, as SQL Server 2000 shows them, from the SQLite files."""
@@ -201,13 +192,9 @@ class Session:
 
 	def statement(self, sql, params):
 		"""Runs one statement; gives its column names (None when it has no result) and rows, and its row count."""
-		m = re.match(r'(?is)\s*CREATE\s+(PROC|PROCEDURE|FUNCTION)\s+([\w.\[\]]+)(.*?)\bAS\b(.*)$', sql)
+		m = re.match(r'(?is)\s*CREATE\s+PROC(?:EDURE)?\s+([\w.\[\]]+)(.*?)\bAS\b(.*)$', sql)
 		if m:
-			name, kind = bare(m.group(2)), 'P' if m.group(1).upper().startswith('PROC') else 'FN'
-			header = re.sub(r'(?is)\bRETURNS\b.*$', '', m.group(3))
-			self.conn.execute('INSERT INTO %s VALUES (?, ?, ?, ?)' % MODULES, (name, kind, ','.join(names(header)), m.group(4).strip()))
-			if kind == 'FN':
-				self.function(name, ','.join(names(header)), m.group(4).strip())
+			self.conn.execute('INSERT INTO %s VALUES (?, ?, ?, ?)' % MODULES, (bare(m.group(1)), 'P', ','.join(names(m.group(2))), m.group(3).strip()))
 			return None, None, 0
 		m = re.match(r'(?is)\s*(CREATE\s+DATABASE|USE)\s+\[?(\w+)\]?\s*$', sql)
 		if m and m.group(1).upper() == 'USE':
@@ -220,14 +207,14 @@ class Session:
 		cur = self.conn.execute(rewrite(sql), params)
 		if cur.description is None:
 			if re.match(r'\s*INSERT\b', sql, re.I) and cur.rowcount > 0:
-				self.identity = cur.lastrowid
+				self.identity = self.scope = cur.lastrowid
 			return None, None, max(cur.rowcount, 0)
 		rows = cur.fetchall()
 		return [d[0] for d in cur.description], rows, len(rows)
 
 	def run(self, sql, params, tok):
-		"""The tokens of each statement's results, each closed by tok; stops at the first error."""
-		out = []
+		"""The tokens of each statement's results, each closed by tok; stops at the first error. A batch or a call is one scope."""
+		out, self.scope = [], None
 		try:
 			for stmt in split(sql):
 				columns, rows, count = self.statement(stmt, params)

@@ -34,7 +34,7 @@ namespace Tests
 				sql.Param("To", SqlDbType.NVarChar, 255, null),
 				sql.Param("Subject", SqlDbType.NVarChar, 5, "abcdefg"),
 				sql.Param("Source", SqlDbType.Image, 3, new byte[] { 1, 2, 3 }),
-				sql.Param("MessageID", SqlDbType.NVarChar, 255, "<proc@test>"),
+				sql.Param("MessageID", SqlDbType.NVarChar, 255, ""),
 				sql.Param("size", SqlDbType.VarChar, 50, size));
 
 			Assert.True(id > 0);
@@ -46,6 +46,8 @@ namespace Tests
 			Assert.Equal(DBNull.Value, row["To"]);
 			Assert.Equal("abcde", row["Subject"]);
 			Assert.Equal(new byte[] { 1, 2, 3 }, row["Source"]);
+			sql.SqlVoid("CREATE PROCEDURE no_rows_" + size + " AS SELECT id FROM mail WHERE id < 0");
+			Assert.Null(sql.ExecStr("no_rows_" + size));
 		}
 
 		[Fact]
@@ -99,6 +101,14 @@ namespace Tests
 			sql.SqlVoid(insert);
 			sql.PositiveTransaction = true;
 			sql.EndTransaction();
+			Assert.Equal(2, Count(sql, size));
+
+			// A commit that fails, here on a lost connection, is not taken for done.
+			sql.BeginTransaction();
+			sql.SqlVoid(insert);
+			sql.Connection.Close();
+			Assert.Throws<InvalidOperationException>(() => sql.EndTransaction(true));
+			sql.Connection.Open();
 			Assert.Equal(2, Count(sql, size));
 		}
 

@@ -114,6 +114,13 @@ namespace Tests
 		public void ChoosingTableAndIdListsLongFieldsIdsAndTheRowsShortFields()
 		{
 			int id = AddPart("текст", new byte[] { 1, 2 });
+			// A table whose key is not named id.
+			string note = "note_" + Guid.NewGuid().ToString("N");
+			SQLServer sql = new SQLServer(DbHelperTests.ConnectionString);
+			sql.Connection.Open();
+			sql.SqlVoid("CREATE TABLE " + note + " ([code] varchar(10) PRIMARY KEY, [body] text)");
+			sql.SqlVoid("INSERT INTO " + note + " VALUES ('n1', 'one')");
+			sql.Connection.Close();
 			GetBlobDlg blob = Browse(id);
 
 			Assert.Equal(new[] { "Name", "FileName", "tData", "bData", "FilePath" }, Get<ComboBox>(blob, "comboFieldName").Items.Cast<string>());
@@ -122,6 +129,9 @@ namespace Tests
 			Assert.Contains("[id]= " + id + "\r\n", row);
 			Assert.Contains("[ContentType]= text/plain\r\n", row);
 			Assert.DoesNotContain("tData", row);
+
+			Get<ComboBox>(blob, "comboTableName").SelectedItem = note;
+			Assert.Equal(new[] { "n1" }, Get<ComboBox>(blob, "comboId").Items.Cast<string>());
 			blob.Close();
 		}
 

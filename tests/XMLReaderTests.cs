@@ -1,4 +1,5 @@
 using System.IO;
+using System.Xml;
 using galdalia.ReadXML;
 using Xunit;
 
@@ -33,6 +34,7 @@ namespace Tests
 
 			Assert.Null(xml.xmlDoc.DocumentElement);
 			Assert.Null(xml.Node("Interval"));
+			Assert.Null(xml.Node("Interval", (XmlDocument)null));
 		}
 	}
 }

@@ -22,14 +22,14 @@ namespace DataAccess.dbHelper
 		EndTransaction(PositiveTransaction);
 	    }
 	    public override void EndTransaction(bool bGood){
-		// Commit or rollback errors are swallowed, including a null Transaction, and Transaction
-		// is never reset afterwards.
+		// A failed commit is thrown to the caller; rollback errors are swallowed, including a null
+		// Transaction. Transaction is never reset afterwards.
 		try{
 		    if(bGood)
 			Transaction.Commit();
 		    else
 			Transaction.Rollback();
-		}catch{}
+		}catch{ if(bGood) throw; }
 	    }
 	    public override DataSet Exec(string SProc, params SqlParameter[] Params ){
 		SqlDataAdapter sql = new SqlDataAdapter();
@@ -82,7 +82,9 @@ namespace DataAccess.dbHelper
 	    	return int.Parse(GetFirstFromDS(Exec(SProc, Params)).ToString());
 	    }
 	    public override string ExecStr(string SProc,params SqlParameter[] Params ){
-		return GetFirstFromDS(Exec(SProc, Params)).ToString();
+		// null when the procedure gives no rows, as GetFirstFromDS does.
+		object ret = GetFirstFromDS(Exec(SProc, Params));
+		return (ret == null) ? null : ret.ToString();
 	    }
 	}
 }

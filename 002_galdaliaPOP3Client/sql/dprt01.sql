@@ -28,8 +28,8 @@ CREATE TABLE mail_attachment (
 	[FilePath] varchar(255) NULL
 )
 GO
-CREATE PROCEDURE mail_exists @size varchar(50) AS
-SELECT COUNT(*) FROM mail WHERE [size] = @size;
+CREATE PROCEDURE mail_exists @size varchar(50), @MessageID nvarchar(255) = NULL AS
+SELECT COUNT(*) FROM mail WHERE [size] = @size AND ([MessageID] = @MessageID OR [MessageID] IS NULL AND @MessageID IS NULL);
 GO
 CREATE PROCEDURE mail_add @From nvarchar(255), @To nvarchar(255), @Subject nvarchar(255), @Source image, @MessageID nvarchar(255), @size varchar(50) AS
 INSERT INTO mail ([From], [To], [Subject], [Source], [MessageID], [size]) VALUES (@From, @To, @Subject, @Source, @MessageID, @size);
@@ -39,9 +39,4 @@ CREATE PROCEDURE mail_attachment_add @MailId int, @ContentTransferEncoding varch
 INSERT INTO mail_attachment ([MailId], [ContentTransferEncoding], [CharSet], [Name], [FileName], [ContentDescription], [ContentLocation], [ContentType], [ContentDisposition], [tData], [bData], [FilePath])
 VALUES (@MailId, @ContentTransferEncoding, @CharSet, @Name, @FileName, @ContentDescription, @ContentLocation, @ContentType, @ContentDisposition, @tData, @bData, @FilePath);
 SELECT SCOPE_IDENTITY();
-GO
-CREATE FUNCTION dbo.getIndexFieldName (@table sysname, @indid int) RETURNS sysname AS
-BEGIN
-	RETURN INDEX_COL(@table, @indid, 1)
-END
 GO

@@ -358,9 +358,8 @@ namespace galdalia.POP3Client
 					while (pop3.NextEmail())
 					{
 						// A message counts as already stored when the mail_exists procedure finds
-						// one with the same size value, so the size string is the only duplicate
-						// key; two different messages of equal size make the second one skipped.
-						if (Sql.ExecInt("mail_exists", Sql.Param("size", SqlDbType.VarChar, 50, pop3.size)) <= 0)
+						// one with the same size and Message-ID.
+						if (Sql.ExecInt("mail_exists", Sql.Param("size", SqlDbType.VarChar, 50, pop3.size), Sql.Param("MessageID", SqlDbType.NVarChar, 255, pop3.MessageId)) <= 0)
 						{ 
 							try
 							{
@@ -435,6 +434,8 @@ namespace galdalia.POP3Client
 													MyFile.SetFileContent(FileName, pop3Part.GetDecodeDataAsByte());
 												else
 													MyFile.SetFileContent(FileName, pop3Part.GetDecodeDataAsString());
+												// FilePath was sent before the part's id was known.
+												Sql.SqlVoid("UPDATE mail_attachment SET FilePath = @FilePath WHERE id = @id", Sql.Param("FilePath", SqlDbType.VarChar, 255, FileName), Sql.Param("id", SqlDbType.Int, 4, m_att_id));
 											}
 
 										}
@@ -451,12 +452,12 @@ namespace galdalia.POP3Client
 										Sql.EndTransaction(false);
 								}
 
-								// The server copy is deleted only when the message row and every
-								// part row were inserted without error, so a partly stored message
-								// stays on the server and is retried on a later pass.
-								if (f1 && isDeleteMessage) pop3.DeleteEmail(); 
-
 								Sql.EndTransaction(f1);
+
+								// The server copy is deleted only when the message row and every
+								// part row were inserted without error and committed, so a partly
+								// stored message stays on the server and is retried on a later pass.
+								if (f1 && isDeleteMessage) pop3.DeleteEmail(); 
 							}
 							catch(Exception e)
 							{
@@ -500,7 +501,16 @@ namespace galdalia.POP3Client
 
 		private void aTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			this.Receive();
+			try
+			{
+				this.Receive();
+			}
+			catch(Exception ex)
+			{
+				// An error while listing or checking a mailbox leaves Receive with the timer stopped.
+				EventLog.WriteEntry(this.ServiceName, this.ServiceName + "::Receive()\n" + ex.ToString());
+				aTimer.Start();
+			}
 		}
 	}
 }

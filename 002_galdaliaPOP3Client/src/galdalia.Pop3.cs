@@ -20,6 +20,7 @@ namespace galdalia.Pop3
 		private MailKit.Net.Pop3.Pop3Client client = null;
 		private int index = -1;
 		private MimeMessage message = null;
+		private HeaderList headers = null;
 		private byte[] body = null;
 
 		public Pop3Client(string login, string password, string host, int port)
@@ -33,8 +34,17 @@ namespace galdalia.Pop3
 		public bool OpenInbox()
 		{
 			client = new MailKit.Net.Pop3.Pop3Client();
-			client.Connect(Host, Port, SecureSocketOptions.None);
-			client.Authenticate(Login, Password);
+			try
+			{
+				client.Connect(Host, Port, SecureSocketOptions.None);
+				client.Authenticate(Login, Password);
+			}
+			catch
+			{
+				// The caller only closes a mailbox that opened.
+				client.Dispose();
+				throw;
+			}
 			index = -1;
 			return client.IsAuthenticated;
 		}
@@ -43,6 +53,7 @@ namespace galdalia.Pop3
 		{
 			if (++index >= client.Count) return false;
 			size = client.GetMessageSize(index).ToString();
+			headers = client.GetMessageHeaders(index);
 			return true;
 		}
 
@@ -59,7 +70,7 @@ namespace galdalia.Pop3
 		public string From { get { return message.Headers[HeaderId.From]; } }
 		public string To { get { return message.Headers[HeaderId.To]; } }
 		public string Subject { get { return message.Headers[HeaderId.Subject]; } }
-		public string MessageId { get { return message.Headers[HeaderId.MessageId]; } }
+		public string MessageId { get { return headers[HeaderId.MessageId]; } }
 		public byte[] Body { get { return body; } }
 
 		public IEnumerator MultipartEnumerator

@@ -73,8 +73,8 @@ namespace galdalia.ReadXML
 
         public XmlNode Node(string tag_name, XmlDocument xmlDc)
         {
-            // A null document means the one loaded by this reader.
-            if (xmlDc == null) return Node(tag_name, xmlDoc.DocumentElement.ChildNodes);
+            // A null document means the one loaded by this reader, searched as Node(tag_name) does.
+            if (xmlDc == null) return Node(tag_name);
             else return Node(tag_name, xmlDc.DocumentElement.ChildNodes);
         }
 

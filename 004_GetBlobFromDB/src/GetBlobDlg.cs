@@ -272,7 +272,7 @@ namespace GetBlobFromDB
 
 		private void GetBlobDlg_Closed(object sender, System.EventArgs e)
 		{
-			if ((ConnDlg.IsConnection == false) && (Sql != null))
+			if ((ConnDlg.IsConnection == true) && (Sql != null))
 			{
 				Sql.Connection.Close();
 				Sql.Connection = null;
@@ -375,7 +375,7 @@ namespace GetBlobFromDB
             try
             {
                 ArrayList ar = Sql.SqlAsArrayList(
-                      "select\t[dprt01].[dbo].getIndexFieldName('mail_attachment', indid) as name,\n"
+                      "select\tINDEX_COL(@table, indid, 1) as name,\n"
             + "\t(select groupname from sysfilegroups where groupid = s.groupid) type\n"
             + "from sysindexes s\n"
             + "where \t\tid = object_id(@table)\n"
