@@ -4,7 +4,7 @@
 cd "$(dirname "$0")"
 data=$(mktemp -d)
 export STUBS=$PWD/stubs/dovecot MONO_IOMAP=all MONO_EVENTLOG_TYPE=local:$data/eventlog
-python3 stubs/sqlserver.py 14330 "$data/sql" sa 'Secret#1' 002_galdaliaPOP3Client/sql/dprt01.sql & sql=$!
+python3 stubs/sqlserver.py 14330 "$data/sql" sa 'Secret#1' galdalia.POP3Client/sql/dprt01.sql & sql=$!
 doveadm -c stubs/dovecot/dovecot.conf stop 2>/dev/null
 rm -rf /tmp/backend-dovecot && mkdir -p /tmp/backend-dovecot/mail/box{1,2}/{new,cur,tmp} && chmod -R 777 /tmp/backend-dovecot/mail
 dovecot -c stubs/dovecot/dovecot.conf
