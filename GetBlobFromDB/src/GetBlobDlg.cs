@@ -324,7 +324,7 @@ namespace GetBlobFromDB
                     + "order by ORDINAL_POSITION",
                     new SqlParameter[] {
                         new SqlParameter("@table", comboTableName.SelectedItem.ToString()),
-                        new SqlParameter("@catalog", ConnStr.Database.ToString()) }))
+                        new SqlParameter("@catalog", ConnStr.Database) }))
                     comboFieldName.Items.Add(strColName);
             }
 
@@ -342,10 +342,10 @@ namespace GetBlobFromDB
                 comboId.Items.Clear();
                 try
                 {
-                    foreach (object strColName in Sql.SqlAsArrayList(
+                    foreach (object objId in Sql.SqlAsArrayList(
                           "select " + QuoteName(getPKKey()) + " from " + QuoteName(comboTableName.SelectedItem.ToString()) + " order by " + QuoteName(getPKKey()),
                           new SqlParameter[0]))
-                        comboId.Items.Add(strColName.ToString());
+                        comboId.Items.Add(objId.ToString());
                 }
                 catch { }
 
@@ -392,7 +392,7 @@ namespace GetBlobFromDB
 
 		private void comboId_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			string strFieldName = "";
+			string strRowInfo = "";
 			
 			string strCommand = "SELECT ";
 
@@ -409,7 +409,7 @@ namespace GetBlobFromDB
 				+ "ORDER BY ORDINAL_POSITION",
 				new SqlParameter[] {
 					new SqlParameter("@table", comboTableName.SelectedItem.ToString()),
-					new SqlParameter("@catalog", ConnStr.Database.ToString()) }))
+					new SqlParameter("@catalog", ConnStr.Database) }))
 
 				strCommand += QuoteName(strColumn) + ", ";
 
@@ -427,14 +427,14 @@ namespace GetBlobFromDB
 					{
 						// Each field is followed by two CR LF pairs, which leaves a blank line
 						// between fields.
-						strFieldName += "[" + row.Table.Columns[i].ToString() + "]= " + row[i].ToString() + '\r'.ToString() + '\n'.ToString() + '\r'.ToString() + '\n'.ToString();
+						strRowInfo += "[" + row.Table.Columns[i].ToString() + "]= " + row[i].ToString() + "\r\n\r\n";
 					}
 			}
 			catch {}
 
             // This runs outside the try, so a failed query still replaces the previous record's
             // text.
-            RowInfo.Text = strFieldName;
+            RowInfo.Text = strRowInfo;
 		}
 
 		private void buttonSaveAs_Click(object sender, System.EventArgs e)
