@@ -287,10 +287,10 @@ namespace galdalia.POP3Client
 				clients = new Pop3Client[xml.Node("Pop3").ChildNodes.Count];
 				for (int i=0; i<clients.Length; i++)
 				{
-					clients[i] = new Pop3Client(xml.Node("Account", xml.Node("Pop3"),i).Attributes["login"].Value.ToString(),
-						xml.Node("Account", xml.Node("Pop3"),i).Attributes["password"].Value.ToString(),
-						xml.Node("Account", xml.Node("Pop3"),i).Attributes["host"].Value.ToString(),
-						int.Parse(xml.Node("Account", xml.Node("Pop3"),i).Attributes["port"].Value.ToString()));
+					clients[i] = new Pop3Client(xml.Node("Account", xml.Node("Pop3"),i).Attributes["login"].Value,
+						xml.Node("Account", xml.Node("Pop3"),i).Attributes["password"].Value,
+						xml.Node("Account", xml.Node("Pop3"),i).Attributes["host"].Value,
+						int.Parse(xml.Node("Account", xml.Node("Pop3"),i).Attributes["port"].Value));
 				}
 
 				Sql = null;
@@ -342,18 +342,18 @@ namespace galdalia.POP3Client
 
 			foreach(Pop3Client pop3 in clients)
 			{
-				bool f = false;
+				bool isOpen = false;
 				try
 				{
-					f = pop3.OpenInbox();
+					isOpen = pop3.OpenInbox();
 				}
 				catch(Exception e)
 				{
 					EventLog.WriteEntry(this.ServiceName, this.ServiceName + "::Receive() Не открыть ящик " + pop3.Host + "; login: " + pop3.Login + ";\n"+e.ToString());
-					f = false;
+					isOpen = false;
 				}
 
-				if (f)
+				if (isOpen)
 				{
 					while (pop3.NextEmail())
 					{
@@ -369,7 +369,7 @@ namespace galdalia.POP3Client
 								// below, so each message gets its own transaction.
 								Sql.Connection.Open();
 								Sql.BeginTransaction();
-								int m_id = 0; bool f1 = true;
+								int m_id = 0; bool isStored = true;
 								try
 								{
 									m_id = Sql.ExecInt(
@@ -385,15 +385,15 @@ namespace galdalia.POP3Client
 								catch(Exception e)
 								{
 									EventLog.WriteEntry(this.ServiceName, this.ServiceName + "::Receive()\n" + e.ToString() + " (" + e.Source + ": " + e.Message+")\n" +e.StackTrace + "\n" + e.ToString());
-									f1 = false;
+									isStored = false;
 								}
 								if (m_id <= 0)
-									f1 = false; 
+									isStored = false; 
 
-								IEnumerator kEnumerator = pop3.MultipartEnumerator;
-								while (kEnumerator.MoveNext()) 
+								IEnumerator partEnumerator = pop3.MultipartEnumerator;
+								while (partEnumerator.MoveNext()) 
 								{
-									Pop3Component pop3Part = (Pop3Component)kEnumerator.Current;
+									Pop3Component pop3Part = (Pop3Component)partEnumerator.Current;
 									if (m_id > 0)
 									{
 										string szTextData = (! pop3Part.IsFile) ? pop3Part.GetDecodeDataAsString():"";
@@ -414,7 +414,7 @@ namespace galdalia.POP3Client
 												Sql.Param("ContentDisposition", SqlDbType.VarChar, 50, pop3Part.ContentDisposition),
 												Sql.Param("tData", SqlDbType.Text, szTextData.Length, szTextData),
 												Sql.Param("bData", SqlDbType.Image, bArr.Length, bArr),
-												Sql.Param("FilePath", SqlDbType.VarChar, 255, AttachFolder + (m_id).ToString() + @"\" + (m_att_id).ToString() + "." + ((pop3Part.Filename.Length >0)? Regex.Replace(pop3Part.Filename, ".*[\\.]([^\\.]+)$", "$1"):((pop3Part.Name.Length >0) ? Regex.Replace(pop3Part.Name, ".*[\\.]([^\\.]+)$", "$1"):"txt")))
+												Sql.Param("FilePath", SqlDbType.VarChar, 255, AttachFolder + m_id.ToString() + @"\" + m_att_id.ToString() + "." + ((pop3Part.Filename.Length >0)? Regex.Replace(pop3Part.Filename, ".*[\\.]([^\\.]+)$", "$1"):((pop3Part.Name.Length >0) ? Regex.Replace(pop3Part.Name, ".*[\\.]([^\\.]+)$", "$1"):"txt")))
 												);
 
 											if (m_att_id>0 && AttachFolder.Length>0)
@@ -424,11 +424,11 @@ namespace galdalia.POP3Client
 												// "txt"; "report.final.pdf" gives "pdf", and a name
 												// without a dot is used whole because the pattern
 												// does not match.
-												string FileName = AttachFolder + (m_id).ToString() + @"\" + (m_att_id).ToString() + "." + ((pop3Part.Filename.Length >0)? Regex.Replace(pop3Part.Filename, ".*[\\.]([^\\.]+)$", "$1"):((pop3Part.Name.Length >0) ? Regex.Replace(pop3Part.Name, ".*[\\.]([^\\.]+)$", "$1"):"txt"));
+												string FileName = AttachFolder + m_id.ToString() + @"\" + m_att_id.ToString() + "." + ((pop3Part.Filename.Length >0)? Regex.Replace(pop3Part.Filename, ".*[\\.]([^\\.]+)$", "$1"):((pop3Part.Name.Length >0) ? Regex.Replace(pop3Part.Name, ".*[\\.]([^\\.]+)$", "$1"):"txt"));
 												if(!Directory.Exists(AttachFolder))
 													Directory.CreateDirectory( AttachFolder );
-												if(!Directory.Exists(AttachFolder + (m_id).ToString() ))
-													Directory.CreateDirectory( AttachFolder + (m_id).ToString() );
+												if(!Directory.Exists(AttachFolder + m_id.ToString() ))
+													Directory.CreateDirectory( AttachFolder + m_id.ToString() );
 
 												if (pop3Part.IsFile)
 													MyFile.SetFileContent(FileName, pop3Part.GetDecodeDataAsByte());
@@ -442,22 +442,22 @@ namespace galdalia.POP3Client
 										catch(Exception e)
 										{
 											EventLog.WriteEntry(this.ServiceName, this.ServiceName + "::Receive()\n" + e.ToString() + " (" + e.Source + ": " + e.Message+")\n" +e.StackTrace + "\n" + e.ToString());
-											f1 = false;
+											isStored = false;
 										}
 
 										if (m_att_id <=0)
-											f1 = false;
+											isStored = false;
 									}
 									else
 										Sql.EndTransaction(false);
 								}
 
-								Sql.EndTransaction(f1);
+								Sql.EndTransaction(isStored);
 
 								// The server copy is deleted only when the message row and every
 								// part row were inserted without error and committed, so a partly
 								// stored message stays on the server and is retried on a later pass.
-								if (f1 && isDeleteMessage) pop3.DeleteEmail(); 
+								if (isStored && isDeleteMessage) pop3.DeleteEmail(); 
 							}
 							catch(Exception e)
 							{
